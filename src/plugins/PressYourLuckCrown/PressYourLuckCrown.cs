@@ -903,13 +903,13 @@ namespace WelreRo
                 if (particleExplosion != null)
                 {
                     int damage = Mathf.Max(1, Mathf.RoundToInt(100f * Mathf.Clamp(ExplosionDamageMultiplier.Value, 0.01f, 10f)));
-                    int damageMin = Mathf.Max(1, Mathf.RoundToInt(300f * Mathf.Clamp(ExplosionDamageMultiplier.Value, 0.01f, 10f)));
+                    int enemyDamage = Mathf.Max(1, Mathf.RoundToInt(300f * Mathf.Clamp(ExplosionDamageMultiplier.Value, 0.01f, 10f)));
                     
                     ParticlePrefabExplosion explosionInstance = particleExplosion.Spawn(
                         spawnPosition,
                         1.5f,
                         damage,
-                        damageMin,
+                        enemyDamage,
                         1f,
                         false,
                         false,
@@ -921,7 +921,7 @@ namespace WelreRo
                         float valuableMult = Mathf.Clamp(ExplosionValuableDamageMultiplier.Value, 0.01f, 10f);
 
                         explosionInstance.HurtCollider.playerDamage = damage;
-                        explosionInstance.HurtCollider.enemyDamage = damageMin;
+                        explosionInstance.HurtCollider.enemyDamage = enemyDamage;
                         
                         explosionInstance.HurtCollider.playerHitForce *= knockbackMult;
                         explosionInstance.HurtCollider.playerTumbleForce *= knockbackMult;
